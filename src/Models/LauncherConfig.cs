@@ -62,6 +62,32 @@ namespace SolriNia.Models
         public string Args { get; set; } = "IP=127.0.0.1";
     }
 
+    public class BackgroundConfig
+    {
+    }
+
+    public class ProgressBarConfig
+    {
+    }
+
+    public class ProgressLabelConfig
+    {
+    }
+
+    public class DownloadButtonConfig
+    {
+    }
+
+    public class CloseButtonConfig
+    {
+    }
+
+    public class ServerConfig
+    {
+        [JsonPropertyName("update_json_url")]
+        public string UpdateJsonUrl { get; set; } = "";
+    }
+
     public class WindowConfig
     {
         [JsonPropertyName("width")]

@@ -129,6 +129,18 @@ public partial class MainWindow : Window
         DragMove();
     }
 
+    private static T? FindVisualParent<T>(DependencyObject child) where T : DependencyObject
+    {
+        for (var current = child; current != null; current = System.Windows.Media.VisualTreeHelper.GetParent(current))
+        {
+            if (current is T found)
+            {
+                return found;
+            }
+        }
+        return null;
+    }
+
     private void ActionButton_MouseEnter(object sender, MouseEventArgs e)
     {
         if (sender is not Image image || !_buttonStates.TryGetValue(image, out var state))
