@@ -108,15 +108,15 @@ namespace SolriNia.Services
                 var filesList = filesToCheck.ToList();
 
                 // Incremental mode applies only when the client already verified an older version
-                // and the manifest tags files with a version. Then only entries whose version
-                // equals the manifest version are checked. For example, client v3 with manifest v5
-                // checks only files tagged 5, so files tagged 4 are not checked in this run.
+                // and the manifest tags files with a version. Then only entries newer than the
+                // verified version are checked. For example, client v3 with manifest v5 checks
+                // files tagged 4 and 5.
                 if (!forceFullValidation && manifest.Version > 0 && knownVersion > 0 && knownVersion < manifest.Version)
                 {
                     var hasVersioned = filesList.Exists(f => f.Version > 0);
                     if (hasVersioned)
                     {
-                        var deltaFiles = filesList.Where(f => f.Version == manifest.Version).ToList();
+                        var deltaFiles = filesList.Where(f => f.Version > knownVersion).ToList();
                         if (deltaFiles.Count > 0)
                         {
                             LogInfo($"Validação incremental | cliente v{knownVersion} -> manifest v{manifest.Version} | arquivos nesta versão={deltaFiles.Count}");
@@ -125,7 +125,7 @@ namespace SolriNia.Services
                         }
                         else
                         {
-                            LogInfo($"Incremental: nenhum item com version={manifest.Version}; validando todos os {filesList.Count} arquivo(s).");
+                            LogInfo($"Incremental: nenhum item com version>{knownVersion}; validando todos os {filesList.Count} arquivo(s).");
                         }
                     }
                 }

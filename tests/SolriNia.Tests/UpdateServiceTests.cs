@@ -116,18 +116,20 @@ public sealed class UpdateServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task NewerVersion_ChecksOnlyFilesOfThatVersion()
+    public async Task NewerVersion_ChecksOnlyFilesChangedSinceVerifiedVersion()
     {
         MarkVerified(1);
         var old = Serve("System/old.dat", Bytes("old"), version: 1);
-        var changed = Serve("System/changed.dat", Bytes("changed"), version: 2);
+        var between = Serve("System/between.dat", Bytes("between"), version: 2);
+        var changed = Serve("System/changed.dat", Bytes("changed"), version: 3);
 
-        var outcome = await Update(Publish(2, old, changed));
+        var outcome = await Update(Publish(3, old, between, changed));
 
         Assert.Equal(Local("System"), outcome.Completed);
         Assert.True(File.Exists(Local("System/changed.dat")));
+        Assert.True(File.Exists(Local("System/between.dat")));
         Assert.False(WasRequested("System/old.dat"));
-        Assert.Equal(2, VerifiedVersion());
+        Assert.Equal(3, VerifiedVersion());
     }
 
     [Fact]
