@@ -263,7 +263,8 @@ namespace SolriNia.Services
 
         /// <summary>
         /// Returns null after raising UpdateFailed for every failure, including an HTML error page.
-        /// Callers must therefore treat null as "already reported" and stop.
+        /// Callers must therefore treat null as "already reported" and stop. A cancel of ct is
+        /// thrown to the caller instead.
         /// </summary>
         private async Task<UpdateManifest> FetchManifestAsync(string url, CancellationToken ct)
         {
@@ -289,6 +290,7 @@ namespace SolriNia.Services
                 UpdateFailed?.Invoke($"Resposta inválida do servidor (não é JSON válido). Verifique a URL.");
                 return null;
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 LogError($"FetchManifestAsync FAILED | url={url}", ex);
@@ -454,6 +456,7 @@ namespace SolriNia.Services
                 await DownloadFileAsync(fileUrl, localFilePath, progressReporter, ct);
                 LogInfo($"DOWNLOAD done | file={fileInfo.FileName} | target={localFilePath}");
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception dlEx)
             {
                 LogError($"DOWNLOAD failed | file={fileInfo.FileName} | url={fileUrl}", dlEx);
