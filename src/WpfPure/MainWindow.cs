@@ -792,6 +792,7 @@ public partial class MainWindow : Window
         _cts?.Cancel();
         _cts?.Dispose();
         _cts = new CancellationTokenSource();
+        var cts = _cts;
         _updateInProgress = true;
         _updateCompleted = false;
         LockStartButton();
@@ -804,6 +805,8 @@ public partial class MainWindow : Window
         }
         catch (OperationCanceledException)
         {
+            // Cancelled by a newer run, which now owns the status and the flags.
+            if (cts != _cts) return;
             SetStatus("Atualização pausada.");
             SetTransferDetail(0, 0, 0);
             _updateInProgress = false;
@@ -828,6 +831,7 @@ public partial class MainWindow : Window
             }
             catch (OperationCanceledException)
             {
+                if (cts != _cts) return;
                 SetStatus("Atualização pausada.");
                 SetTransferDetail(0, 0, 0);
                 _updateInProgress = false;
@@ -881,6 +885,7 @@ public partial class MainWindow : Window
         _cts?.Cancel();
         _cts?.Dispose();
         _cts = new CancellationTokenSource();
+        var cts = _cts;
         _updateInProgress = true;
         _updateCompleted = false;
         LockStartButton();
@@ -905,6 +910,8 @@ public partial class MainWindow : Window
             }
             catch (OperationCanceledException)
             {
+                // Cancelled by a newer run, which now owns the status and the flags.
+                if (cts != _cts) return;
                 SetStatus("Operação cancelada.");
                 _updateInProgress = false;
                 LockStartButton();
@@ -931,6 +938,7 @@ public partial class MainWindow : Window
         }
         catch (OperationCanceledException)
         {
+            if (cts != _cts) return;
             SetStatus("Atualização pausada.");
             SetTransferDetail(0, 0, 0);
             _updateInProgress = false;
@@ -955,6 +963,7 @@ public partial class MainWindow : Window
             }
             catch (OperationCanceledException)
             {
+                if (cts != _cts) return;
                 SetStatus("Atualização pausada.");
                 SetTransferDetail(0, 0, 0);
                 _updateInProgress = false;
