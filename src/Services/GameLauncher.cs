@@ -15,8 +15,8 @@ public static class GameLauncher
     public static void StartGame(string baseDir, GameConfig? config = null)
     {
         config ??= new GameConfig();
-        string exeRelative = config.ExePath.Trim();
-        // An empty or whitespace ExePath falls back to l2.exe under baseDir.
+        string exeRelative = config.ExePath?.Trim() ?? "";
+        // A null, empty or whitespace ExePath falls back to l2.exe under baseDir.
         if (string.IsNullOrEmpty(exeRelative)) exeRelative = "l2.exe";
         string exePath = Path.IsPathRooted(exeRelative)
             ? exeRelative
