@@ -11,10 +11,10 @@ internal sealed class DownloadProgressReporter
     private long _totalExpected;
     private long _totalDownloaded;
     private long _lastReported;
-    private readonly Action<int, int> _onProgress;
+    private readonly Action<long, long> _onProgress;
     private const int ReportIntervalBytes = 256 * 1024; // 256 KB
 
-    public DownloadProgressReporter(Action<int, int> onProgress)
+    public DownloadProgressReporter(Action<long, long> onProgress)
     {
         _onProgress = onProgress;
     }
@@ -41,7 +41,7 @@ internal sealed class DownloadProgressReporter
         // Only the thread that wins the swap reports, so concurrent chunks don't fire duplicate
         // callbacks. A losing thread skips reporting.
         if (Interlocked.CompareExchange(ref _lastReported, total, last) == last)
-            _onProgress?.Invoke((int)total, (int)expected);
+            _onProgress?.Invoke(total, expected);
     }
 
     /// <summary>Envia o progresso final (100%) para garantir que a UI mostre 100% ao concluir.</summary>
@@ -52,6 +52,6 @@ internal sealed class DownloadProgressReporter
         // Sends whatever is downloaded at that moment, which reads as 100% only when the total
         // reached expected.
         if (expected > 0)
-            _onProgress?.Invoke((int)downloaded, (int)expected);
+            _onProgress?.Invoke(downloaded, expected);
     }
 }

@@ -40,7 +40,7 @@ namespace SolriNia.Services
         }
 
         public event Action<string> ProgressChanged;
-        public event Action<int, int> DownloadProgressChanged;
+        public event Action<long, long> DownloadProgressChanged;
         public event Action<string> UpdateCompleted;
         public event Action<string> UpdateFailed;
         public event Action<string> ManifestLoaded;

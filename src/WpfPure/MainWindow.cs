@@ -999,7 +999,7 @@ public partial class MainWindow : Window
     /// The service may raise this from a worker thread, so UI work is queued on the dispatcher. A
     /// total of zero maps to 0% rather than dividing by zero.
     /// </summary>
-    private void OnDownloadProgressChanged(int current, int total)
+    private void OnDownloadProgressChanged(long current, long total)
     {
         _ = Dispatcher.InvokeAsync(() =>
         {

@@ -8,7 +8,7 @@ public class DownloadProgressReporterTests
     [Fact]
     public void ReportsAgainstExpected_Every256KB_AndOnceAtTheEnd()
     {
-        var reports = new List<(int, int)>();
+        var reports = new List<(long, long)>();
         var reporter = new DownloadProgressReporter((current, total) => reports.Add((current, total)));
 
         reporter.AddDownloaded(300_000);
@@ -17,10 +17,10 @@ public class DownloadProgressReporterTests
         reporter.AddExpected(1_000_000);
         reporter.AddDownloaded(100);
         reporter.AddDownloaded(262_143);
-        Assert.Equal(new[] { (300_100, 1_000_000) }, reports);
+        Assert.Equal(new[] { (300_100L, 1_000_000L) }, reports);
 
         reporter.AddDownloaded(1);
         reporter.ReportFinal();
-        Assert.Equal(new[] { (300_100, 1_000_000), (562_244, 1_000_000), (562_244, 1_000_000) }, reports);
+        Assert.Equal(new[] { (300_100L, 1_000_000L), (562_244L, 1_000_000L), (562_244L, 1_000_000L) }, reports);
     }
 }

@@ -24,7 +24,7 @@ public sealed class UpdateServiceTests : IDisposable
         public string? Completed;
         public string? Failed;
         public IReadOnlyList<string>? Skipped;
-        public readonly List<(int Current, int Total)> Progress = new();
+        public readonly List<(long Current, long Total)> Progress = new();
     }
 
     private static byte[] Bytes(string text) => Encoding.UTF8.GetBytes(text);
