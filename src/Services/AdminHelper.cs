@@ -63,10 +63,9 @@ public static class AdminHelper
     {
         // ProcessPath can be null, so the main module file name is tried next, then BaseDirectory
         // plus the file name of argv[0].
-        string? exePath = Environment.ProcessPath;
-        if (exePath == null)
-            exePath = Process.GetCurrentProcess().MainModule?.FileName;
-        string? exe = exePath;
+        string? exe = Environment.ProcessPath;
+        if (exe == null)
+            exe = Process.GetCurrentProcess().MainModule?.FileName;
         if (string.IsNullOrEmpty(exe))
             exe = Path.Combine(AppContext.BaseDirectory, Path.GetFileName(Environment.GetCommandLineArgs()[0]));
         // Without a real file to relaunch, elevation is silently skipped and the caller continues
