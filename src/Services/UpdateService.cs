@@ -92,7 +92,7 @@ namespace SolriNia.Services
 
                 // Lower-cased folder name of the install root. ProcessFileAsync compares it with
                 // the manifest system paths to decide where external files live.
-                var currentDir = Path.GetFileName(rootPath).ToLowerInvariant();
+                var currentDirName = Path.GetFileName(rootPath).ToLowerInvariant();
                 var allowedExtensions = NormalizeExtensions(verifyExtensions);
 
                 var filesToCheck = manifest.Files.AsEnumerable();
@@ -153,7 +153,7 @@ namespace SolriNia.Services
                         // failure (bad path, download, extract, hash) faults this task, and
                         // Task.WhenAll rethrows it into the outer catch, which raises
                         // UpdateFailed.
-                        await ProcessFileAsync(fileInfo, manifest, baseDir, currentDir, rootPath, progressReporter, ct);
+                        await ProcessFileAsync(fileInfo, manifest, baseDir, currentDirName, rootPath, progressReporter, ct);
                     }
                     catch (Exception ex) when (IsFileInUseError(ex))
                     {
@@ -272,11 +272,11 @@ namespace SolriNia.Services
             {
                 var json = await _httpClient.GetStringAsync(url, ct);
                 // Valida se é JSON e não HTML (site fora do ar retornando página de erro)
-                var firstChar = json.TrimStart().AsSpan();
+                var trimmedJson = json.TrimStart().AsSpan();
                 // Error pages often come back with status 200, so a body starting with '<' is
                 // rejected before JSON parsing. That gives a clearer message than a JsonException
                 // would.
-                if (firstChar.Length > 0 && firstChar[0] == '<')
+                if (trimmedJson.Length > 0 && trimmedJson[0] == '<')
                 {
                     LogError($"FetchManifestAsync FAILED | url={url} | response=HTML (não é JSON)", new InvalidOperationException("Resposta HTML em vez de JSON"));
                     UpdateFailed?.Invoke("O servidor retornou HTML em vez de JSON. Verifique se a URL está correta ou se o arquivo existe.");
@@ -339,7 +339,7 @@ namespace SolriNia.Services
             UpdateFileInfo fileInfo,
             UpdateManifest manifest,
             string baseDir,
-            string currentDir,
+            string currentDirName,
             string rootPath,
             DownloadProgressReporter progressReporter,
             CancellationToken ct)
@@ -361,7 +361,7 @@ namespace SolriNia.Services
             {
                 var systemPathList = manifest.SystemPaths.Select(p => p.ToLowerInvariant()).ToList();
                 string externalBase;
-                if (systemPathList.Contains(currentDir))
+                if (systemPathList.Contains(currentDirName))
                 {
                     externalBase = Path.GetDirectoryName(rootPath) ?? "";
                     localFilePath = Path.Combine(
@@ -552,8 +552,7 @@ namespace SolriNia.Services
                 if (!string.IsNullOrEmpty(destinationDir))
                     Directory.CreateDirectory(destinationDir);
 
-                bool hasExisting = File.Exists(destinationPath);
-                if (hasExisting)
+                if (File.Exists(destinationPath))
                 {
                     // Every entry is compared against the one expected hash of the manifest file.
                     // Only an entry already matching that hash is left in place; all others are
