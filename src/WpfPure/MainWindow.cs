@@ -310,7 +310,7 @@ public partial class MainWindow : Window
         {
             // forceUserToPickFolder makes the prompt appear even when the candidate folder is
             // writable, because it lacks the game executable.
-            var picked = await TryPrepareInstallPathWithUserPromptAsync(candidatePath!, forceUserToPickFolder: true);
+            var picked = await TryPrepareInstallPathWithUserPromptAsync(candidatePath, forceUserToPickFolder: true);
             if (picked == null)
             {
                 SetProgress(0);
@@ -329,7 +329,7 @@ public partial class MainWindow : Window
         }
         else if (string.IsNullOrWhiteSpace(_config.InstallPath))
         {
-            _config.InstallPath = candidatePath!;
+            _config.InstallPath = candidatePath;
             SaveConfig();
         }
 
@@ -755,7 +755,7 @@ public partial class MainWindow : Window
         var installPath = GetEffectiveInstallPath();
         // Without forceUserToPickFolder this returns the path unchanged when it is usable. The
         // user is prompted only when the path cannot host a System folder.
-        var resolved = await TryPrepareInstallPathWithUserPromptAsync(installPath!);
+        var resolved = await TryPrepareInstallPathWithUserPromptAsync(installPath);
         if (resolved == null)
         {
             SetStatus("Pasta do jogo não configurada. Defina install_path no config.json ou tente novamente.");
@@ -872,7 +872,7 @@ public partial class MainWindow : Window
     {
         _filesSkippedDueToUse.Clear();
         var installPath = GetEffectiveInstallPath();
-        var resolved = await TryPrepareInstallPathWithUserPromptAsync(installPath!);
+        var resolved = await TryPrepareInstallPathWithUserPromptAsync(installPath);
         if (resolved == null)
         {
             SetStatus("Pasta do jogo não configurada. Defina install_path no config.json ou tente novamente.");
